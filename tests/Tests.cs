@@ -35,9 +35,7 @@ namespace Magma_B {
 			Assert.True(client.Send("hi"));
 			Assert.True(client.Send((Int16)0x0102, new byte[] { 9 }));
 			var wire = new byte[9];
-			for (int n = 0; n < wire.Length; ) {
-				n += stream.Read(wire, n, wire.Length - n);
-			}
+			stream.ReadExactly(wire);
 			Assert.Equal(new byte[] { 0, 2, (byte)'h', (byte)'i', 0, 3, 1, 2, 9 }, wire);
 
 			stream.Write(new byte[] { 0, 1, 7, 0, 1, 8, 0, 2, 5 });
