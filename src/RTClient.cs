@@ -18,6 +18,7 @@ namespace Magma_B {
 		private object m_queueSync = new Object();
 		private int m_TimeOut = 5000;
 		private RegisteredWaitHandle m_cookie;
+		private object m_cookieSync = new Object();
 		private int m_isConnected;
 
 		public delegate void OnConnectDelegate(bool success);
@@ -53,9 +54,13 @@ namespace Magma_B {
 				return;
 			}
 			m_TimeOut = timeout;
+			m_bufDataRecv.Clear();
+			m_nDataLen = 0;
 
 			var result = m_sock.BeginConnect(hostname, port, ConnectedCallback, this);
-			m_cookie = ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, WatcherCallback, this, timeout, true);
+			lock (m_cookieSync) {
+				m_cookie = ThreadPool.RegisterWaitForSingleObject(result.AsyncWaitHandle, WatcherCallback, this, timeout, true);
+			}
 		}
 
 		public void Disconnect() {
@@ -139,7 +144,8 @@ namespace Magma_B {
 				BeginReceive();
 			} catch (SocketException ex) {
 				OnNetworkClose(string.Format("{0} {1}", ex.ErrorCode, ex.ToString()));
-			} catch (Exception) {
+			} catch (Exception ex) {
+				OnNetworkClose(ex.ToString());
 			}
 		}
 
@@ -165,8 +171,9 @@ namespace Magma_B {
 				int packetLen = 0;
 				while (RESSIZE <= m_nDataLen) {
 					packetLen = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(m_bufDataRecv.ToArray(), startPos));
-					if (PACKETSIZE <= packetLen + RESSIZE) {
-						throw (new SystemException("packet header error"));
+					if (packetLen < 0 || PACKETSIZE <= packetLen + RESSIZE) {
+						OnNetworkClose("packet header error");
+						return;
 					}
 					if (packetLen > m_nDataLen - RESSIZE) {
 						break;
@@ -204,9 +211,11 @@ namespace Magma_B {
 		}
 
 		private void WatcherCallback(object state, bool timedOut) {
-			if (m_cookie != null) {
-				m_cookie.Unregister(null);
-				m_cookie = null;
+			lock (m_cookieSync) {
+				if (m_cookie != null) {
+					m_cookie.Unregister(null);
+					m_cookie = null;
+				}
 			}
 			if (timedOut) {
 				if (OnConnect != null) {

@@ -52,6 +52,26 @@ namespace Magma_B {
 		}
 
 		[Fact]
+		public void BadHeaderClosesAndReconnects() {
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			var client = new RTClient();
+			var error = new ManualResetEventSlim();
+			client.OnError = e => error.Set();
+			client.Connect("127.0.0.1", port, 5000);
+			listener.AcceptTcpClient().GetStream().Write(new byte[] { 0xFF, 0xFF });
+			Assert.True(error.Wait(5000));
+			Thread.Sleep(100);
+
+			client.Connect("127.0.0.1", port, 5000);
+			listener.AcceptTcpClient().GetStream().Write(new byte[] { 0, 1, 7 });
+			Assert.Equal(new byte[] { 7 }, Next(client));
+			client.Close();
+			listener.Stop();
+		}
+
+		[Fact]
 		public void ConnectRefusedReportsError() {
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
