@@ -33,15 +33,12 @@ namespace Magma_B {
 		}
 
 		public byte[] Dequeue() {
-			Monitor.Enter(m_queueSync);
-			try {
+			lock (m_queueSync) {
 				if (m_queue.Count == 0) {
 					return null;
 				} else {
 					return m_queue.Dequeue();
 				}
-			} finally {
-				Monitor.Exit(m_queueSync);
 			}
 		}
 
@@ -179,11 +176,8 @@ namespace Magma_B {
 						break;
 					}
 
-					Monitor.Enter(m_queueSync);
-					try {
+					lock (m_queueSync) {
 						m_queue.Enqueue(m_bufDataRecv.GetRange(startPos + RESSIZE, packetLen).ToArray());
-					} finally {
-						Monitor.Exit(m_queueSync);
 					}
 					m_nDataLen -= RESSIZE + packetLen;
 					startPos += RESSIZE + packetLen;
